@@ -14,8 +14,8 @@ namespace BubbleGauge
         public bool ShowHpNumber = true;
         public bool ShowTimeNumber = true;
         /// <summary>
-        /// Used as the HP tick step only when BarSize is Remaining; other sizes pick from the
-        /// view's ladder.
+        /// Used as the HP tick step only when BarSize is Grow; Fixed picks from the view's
+        /// ladder.
         /// </summary>
         public float HpPerTick;
         public float HeightPer100Hp;

@@ -130,7 +130,7 @@ namespace BubbleGauge
             // Pixels per HP, e.g. 150 px for 300 HP is 0.5. Zero Max gives 0, so no tick spacing.
             float hpPerUnit = r.Max > 0f ? bubbleHeight / r.Max : 0f;
             // The user's step is taken as-is here, with no minimum gap check.
-            float hpStep = s.BarSize == BarSize.Remaining
+            float hpStep = s.BarSize == BarSize.Grow
                 ? s.HpPerTick
                 : GaugeMath.TickStep(HpTickSteps, hpPerUnit, MinTickGap);
             _bubble.SetTicks(r.Max, hpStep, hpPerUnit);
@@ -155,11 +155,11 @@ namespace BubbleGauge
 
         /// <summary>
         /// Each style resets the other style's effect, so switching leaves no leftover dim or
-        /// flash. With full pulse, Fade drops alpha to 0.35 of its value.
+        /// flash. With full pulse, Dim drops alpha to 0.35 of its value.
         /// </summary>
         public void ApplyPulse(PulseStyle style, float bothPulse, float tubePulse, float alpha)
         {
-            if (style == PulseStyle.Fade)
+            if (style == PulseStyle.Dim)
             {
                 _rootGroup.alpha = alpha * (1f - DimDepth * bothPulse);
                 _mercury.SetDim(1f - DimDepth * tubePulse);

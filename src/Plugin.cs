@@ -217,7 +217,8 @@ namespace BubbleGauge
 
         private void OnDestroy()
         {
-            _harmony.UnpatchSelf();
+            // Only this plugin's own patches are removed.
+            _harmony.UnpatchAll(_harmony.Id);
         }
 
         private void Update()

@@ -2,6 +2,13 @@ using System;
 
 namespace BubbleGauge.Logic
 {
+    /// <summary>How a barrier ended: its time ran out, or damage past its HP broke it.</summary>
+    public enum EndKind
+    {
+        RanOut,
+        Broken
+    }
+
     /// <summary>
     /// What is known about the barrier at one moment. Engine-free: the caller fills this in from
     /// the game's status effect.

@@ -2,6 +2,13 @@ using System;
 
 namespace BubbleGauge.Logic
 {
+    /// <summary>Grow: the Bubble Bar's height follows the barrier's HP. Fixed: always full height.</summary>
+    public enum BarSize
+    {
+        Grow,
+        Fixed
+    }
+
     /// <summary>
     /// Pure measurements, kept apart from the game.
     /// Everything here is a function of numbers - no Unity, no Valheim.

@@ -2,6 +2,13 @@ using System;
 
 namespace BubbleGauge.Logic
 {
+    /// <summary>Dim: the gauges briefly fade and return. Flash: they briefly flash white.</summary>
+    public enum PulseStyle
+    {
+        Dim,
+        Flash
+    }
+
     /// <summary>One frame of the barrier ending.</summary>
     public readonly struct EndFrame
     {
