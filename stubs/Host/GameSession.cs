@@ -39,8 +39,6 @@ namespace Host
 
         public Player Player { get; }
 
-        public IReadOnlyList<BaseUnityPlugin> Plugins => _plugins;
-
         private SE_Shield Shield => Player.GetSEMan().GetStatusEffects().OfType<SE_Shield>().FirstOrDefault()
             ?? throw new InvalidOperationException("no barrier is up");
 
