@@ -160,8 +160,8 @@ namespace BubbleGauge.Tests
             w.Run("set General Enabled false", "set General RefillOnRecast true", "set Messages TimeWarning Once",
                 "cast 300 5", "hit 100", "wait 0.1", "cast 300 5", "wait 0.1");
             Assert.Equal("gauges hidden", w.Game.Show());
-            Assert.Equal(200f, Player.m_localPlayer.GetSEMan().GetStatusEffects().OfType<SE_Shield>().Single().m_totalAbsorbDamage
-                - Player.m_localPlayer.GetSEMan().GetStatusEffects().OfType<SE_Shield>().Single().m_damage);
+            SE_Shield shield = Player.m_localPlayer.GetSEMan().GetStatusEffects().OfType<SE_Shield>().Single();
+            Assert.Equal(200f, shield.m_totalAbsorbDamage - shield.m_damage);
             w.Run("hit 400", "wait 0.2", "set General Enabled true", "wait 0.1");
             Assert.Equal("gauges hidden", w.Game.Show());
             Assert.DoesNotContain("Barrier:", w.Output);
