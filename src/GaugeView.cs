@@ -335,7 +335,7 @@ namespace BubbleGauge
             {
                 // Gradients are cached per colour, so an unchanged colour yields the same instance
                 // and no reassignment.
-                if (_liquid.texture != (Texture)gradient)
+                if (_liquid.texture != gradient)
                 {
                     _liquid.texture = gradient;
                 }
@@ -479,7 +479,6 @@ namespace BubbleGauge
                 return cached;
             }
 
-            Texture2D t;
             Color32[] stops;
             // The default colours use fixed ramps. Others get darker, more saturated ends from
             // HSV, e.g. value 1 becomes 0.42 and 0.54.
@@ -504,7 +503,7 @@ namespace BubbleGauge
 
             const int n = 16;
             // Clamp keeps the ends from wrapping into each other under bilinear sampling.
-            t = NewTexture(n, 1, TextureWrapMode.Clamp);
+            Texture2D t = NewTexture(n, 1, TextureWrapMode.Clamp);
             for (int i = 0; i < n; i++)
             {
                 // Pixels 7 and 8 land at f 0.467 and 0.533, so the middle stop falls between them.
