@@ -304,7 +304,7 @@ namespace BubbleGauge
                 // A clone keeps the template's rotation and scale, so both are reset.
                 numberRect.localRotation = Quaternion.identity;
                 numberRect.localScale = Vector3.one;
-                numberRect.anchorMin = new Vector2(0f, 0f);
+                numberRect.anchorMin = Vector2.zero;
                 numberRect.anchorMax = new Vector2(1f, 0f);
                 numberRect.pivot = new Vector2(0.5f, 0f);
                 // A width of -2 insets the text 1 px from each side.
@@ -378,7 +378,7 @@ namespace BubbleGauge
                 while (_ticks.Count < count)
                 {
                     RectTransform rt = NewRect("Tick", _container);
-                    rt.anchorMin = new Vector2(0f, 0f);
+                    rt.anchorMin = Vector2.zero;
                     rt.anchorMax = new Vector2(1f, 0f);
                     rt.pivot = new Vector2(0.5f, 0.5f);
                     rt.sizeDelta = new Vector2(-2f, 1.5f);
